@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using SolbeTec.Cryptography;
+
+namespace SolbeTec.Library.Entities
+{
+    #region DocumentInfoCollection
+
+
+    /// <summary>
+    /// Document list that computes its own progress from the encryption and signature state of its
+    /// items.
+    /// </summary>
+    public class DocumentInfoCollection : ObservableCollection<DocumentInfo>
+    {
+        private int _progress;
+
+        public int Progress
+        {
+            get => _progress;
+            protected set
+            {
+                _progress = value;
+                OnPropertyChanged(new PropertyChangedEventArgs("Progress"));
+            }
+        }
+
+        /// <summary>
+        /// Adds all items with one notification. Items added this way get no PropertyChanged
+        /// subscription, so their state changes do not update Progress.
+        /// </summary>
+        public void AddRange(IEnumerable<DocumentInfo> collection)
+        {
+            using (BlockReentrancy())
+            {
+                int index = Count;
+
+                (Items as List<DocumentInfo>)?.AddRange(collection);
+
+                OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+                OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+                // Reports the whole batch starting at the former count as a single Add.
+                OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, collection, index));
+            }
+        }
+
+        #region Save Deletion
+
+        /// <summary>
+        /// Unsubscribes before clearing so removed documents keep no reference to this collection.
+        /// </summary>
+        protected override void ClearItems()
+        {
+            foreach (var item in Items)
+            {
+                item.PropertyChanged -= item_PropertyChanged;
+            }
+            base.ClearItems();
+        }
+
+        protected override void InsertItem(int index, DocumentInfo item)
+        {
+            item.PropertyChanged += item_PropertyChanged;
+            base.InsertItem(index, item);
+        }
+        protected override void RemoveItem(int index)
+        {
+            Items[index].PropertyChanged -= item_PropertyChanged;
+            base.RemoveItem(index);
+        }
+
+        #endregion Save Deletion
+
+        private void item_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if(e.PropertyName.Equals(@"EncryptedState") || e.PropertyName.Equals(@"SignedState"))
+            {
+                var progress = 0.0;
+                // Each document counts twice, once for decryption and once for signature, e.g. 4
+                // documents give 12.5 per finished step.
+                var value = (100.0 / (Items.Count * 2));
+                for (var i = 0; i < Items.Count; i++)
+                {
+                    var tenderDocument = Items[i];
+                    switch (tenderDocument.EncryptedState)
+                    {
+                        case EncryptionStatus.Succeeded:
+                        case EncryptionStatus.NotRequired:
+                            // NotRequired counts as done, so unencrypted documents can reach 100.
+                            progress += value;
+                            break;
+                        case EncryptionStatus.None: break;
+                        case EncryptionStatus.Failed: break;
+                    }
+                    switch (tenderDocument.SignedState)
+                    {
+                        case SignatureStatus.Succeeded:
+                        case SignatureStatus.NotRequired:
+                            progress += value;
+                            break;
+                        case SignatureStatus.None: break;
+                        case SignatureStatus.Failed: break;
+                    }
+                    Progress = (int)Math.Round(progress);
+                }
+            }
+        }
+    }
+
+
+    #endregion DocumentInfoCollection
+}
