@@ -70,7 +70,7 @@ namespace SolbeTec.Client
             // A missing page file is skipped silently, so Find returns null for that type.
             if (File.Exists(path))
             {
-                FormInfo item = new FormInfo(FormType.Start)
+                FormInfo item = new FormInfo(FormType.StartPage)
                 {
                     Title = CodeBehindLanguageManager.Instance["Form_Start_Title"],
                     Description = CodeBehindLanguageManager.Instance["Form_Start_Description"],

@@ -1,7 +1,5 @@
 using SolbeTec.Library.Entities;
 using SolbeTec.Library.Operations;
-using SolbeTec.Cryptography.Callback;
-using SolbeTec.Cryptography.KryptonFullNet;
 using SolbeTec.Cryptography.Utilities;
 using SolbeTec.Client.Controls;
 using SolbeTec.Client.Helper;
@@ -273,7 +271,7 @@ namespace SolbeTec.Client
                 filename = writer.Transform(filename);
 
                 // erzeuge formularinfo für buildin-report-html
-                FormInfo form = new FormInfo(FormType.BuildinResourceReports)
+                FormInfo form = new FormInfo(FormType.Report)
                     {
                         Title = CodeBehindLanguageManager.Instance["Form_Report_Title"],
                         Description = CodeBehindLanguageManager.Instance["Form_Report_Description"],
@@ -281,7 +279,7 @@ namespace SolbeTec.Client
                     };
 
                 // Removing before adding keeps at most one report form registered.
-                FormManager.Instance.Remove(FormType.BuildinResourceReports);
+                FormManager.Instance.Remove(FormType.Report);
                 FormManager.Instance.Add(form);
             }
             catch (Exception ex)

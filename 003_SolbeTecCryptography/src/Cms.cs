@@ -42,7 +42,11 @@ namespace SolbeTec.Cryptography
 		// 復号済み
 		Decrypted,
 		// 復号失敗
-		DecryptFailed
+		DecryptFailed,
+		Empty,
+		Ignored,
+		NotImplemented,
+		NotSet
 	}
 
 	/// <summary>
@@ -60,6 +64,10 @@ namespace SolbeTec.Cryptography
 		// 署名確認済み
 		Verified,
 		// 署名確認失敗
-		VerifyFailed
+		VerifyFailed,
+		Empty,
+		Ignored,
+		NotImplemented,
+		NotSet
 	}
 }

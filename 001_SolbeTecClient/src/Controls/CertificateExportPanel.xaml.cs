@@ -1,5 +1,4 @@
 using SolbeTec.Cryptography.Utilities;
-using SolbeTec.Client.Exceptions;
 using SolbeTec.Client.Helper;
 using System;
 using System.Collections.ObjectModel;

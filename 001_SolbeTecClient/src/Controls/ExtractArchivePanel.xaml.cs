@@ -1,13 +1,6 @@
-using SolbeTec.Client.Contracts.BetreiberData;
-using SolbeTec.Client.Exceptions;
 using SolbeTec.Client.Helper;
-using SolbeTec.Client.Views.ÖffnungsAssistent;
-using SolbeTec.Cryptography.ModifiedBinding;
 using SolbeTec.Cryptography.Utilities;
-using SolbeTec.KP;
-using SolbeTec.Utilities.Base.Controls;
 using ICSharpCode.SharpZipLib.Zip;
-using Localization;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

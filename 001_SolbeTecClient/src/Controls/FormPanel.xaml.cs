@@ -13,6 +13,7 @@ using ClientHelpers = SolbeTec.Client.Helper;
 using CryptographyHelpers = SolbeTec.Cryptography.Utilities;
 using Microsoft.Win32;
 using SolbeTec.Client.Helper;
+using SolbeTec.Client.Interop;
 
 namespace SolbeTec.Client.Controls
 {
@@ -29,6 +30,24 @@ namespace SolbeTec.Client.Controls
 			this.Initialize();
 		}
 		#endregion
+
+		/// <summary>
+		/// Kept so that the browser's event connection lives as long as the panel.
+		/// </summary>
+		private System.Windows.Forms.AxHost.ConnectionPointCookie _browserEvents;
+
+		private void Initialize()
+		{
+			if (!System.ComponentModel.DesignerProperties.GetIsInDesignMode(this))
+			{
+				MainManager.Instance.StateChanged += MainManager_StateChanged;
+				this.lbFormSelection.ItemsSource = FormManager.GetForms();
+				this.wbFormBrowser.DocumentCompleted += DocumentCompleted;
+				// The browser's ActiveX instance exists once its handle is created.
+				this.wbFormBrowser.HandleCreated += (sender, e) => this._browserEvents = new System.Windows.Forms.AxHost.ConnectionPointCookie(
+					this.wbFormBrowser.ActiveXInstance, new DWebBrowserEvents2Sink(sdvie_BeforeNavigate2), typeof(DWebBrowserEvents2));
+			}
+		}
 
 		/// <summary>
 		/// Refreshes the form list for a new manager state, then reselects the page type stored in

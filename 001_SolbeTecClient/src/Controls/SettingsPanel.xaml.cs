@@ -89,7 +89,7 @@ namespace SolbeTec.Client.Controls
 				case FormType.Report:
 					this.rbReport.IsChecked = true;
 					break;
-				case FormType.Undefined:
+				case FormType.Unknown:
 				default:
 					this.rbNone.IsChecked = true;
 					break;
@@ -208,7 +208,7 @@ namespace SolbeTec.Client.Controls
 
 					if (this.rbNone.IsChecked == true)
 					{
-						Client.Properties.Settings.Default.SwitchView = (int)FormType.Undefined;
+						Client.Properties.Settings.Default.SwitchView = (int)FormType.Unknown;
 					}
 					else if (this.rbOverview.IsChecked == true)
 					{

@@ -10,7 +10,7 @@ namespace SolbeTec.Client.Helper
     /// </summary>
     public static class UserFriendlyDisplaynameHelper
     {
-        public static string Get(string path)
+        public static string Get(this string path)
         {
             try
             {

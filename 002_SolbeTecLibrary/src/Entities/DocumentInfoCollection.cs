@@ -87,22 +87,22 @@ namespace SolbeTec.Library.Entities
                     var tenderDocument = Items[i];
                     switch (tenderDocument.EncryptedState)
                     {
-                        case EncryptionStatus.Succeeded:
-                        case EncryptionStatus.NotRequired:
-                            // NotRequired counts as done, so unencrypted documents can reach 100.
+                        case EncryptionStatus.Decrypted:
+                        case EncryptionStatus.Unencrypted:
+                            // Unencrypted counts as done, so never-encrypted documents can reach 100.
                             progress += value;
                             break;
-                        case EncryptionStatus.None: break;
-                        case EncryptionStatus.Failed: break;
+                        case EncryptionStatus.Unknown: break;
+                        case EncryptionStatus.DecryptFailed: break;
                     }
                     switch (tenderDocument.SignedState)
                     {
-                        case SignatureStatus.Succeeded:
-                        case SignatureStatus.NotRequired:
+                        case SignatureStatus.Verified:
+                        case SignatureStatus.Unsigned:
                             progress += value;
                             break;
-                        case SignatureStatus.None: break;
-                        case SignatureStatus.Failed: break;
+                        case SignatureStatus.Unknown: break;
+                        case SignatureStatus.VerifyFailed: break;
                     }
                     Progress = (int)Math.Round(progress);
                 }

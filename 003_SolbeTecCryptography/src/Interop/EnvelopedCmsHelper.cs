@@ -78,7 +78,7 @@ namespace SolbeTec.Cryptography.Interop
 
 			// ポインタ取得
 			_msgHandle = Crypt32.CryptMsgOpenToDecode(
-				Crypt32.CMSG.TYPE_ASN_ENCODING | Crypt32.CMSG.TYPE_PKCS_7_ASN_ENCODING,
+				Crypt32.X509_PKCS_7_ASN_ENCODING,
 				0,
 				0,
 				IntPtr.Zero,
@@ -308,7 +308,7 @@ namespace SolbeTec.Cryptography.Interop
 						storeHandle = BuildDecryptorStore(Certificates);
 						certContext = Crypt32.CertGetSubjectCertificateFromStore(
 							storeHandle,
-							Crypt32.CMSG.TYPE_PKCS_7_ASN_ENCODING | Crypt32.CMSG.TYPE_ASN_ENCODING,
+							Crypt32.X509_PKCS_7_ASN_ENCODING,
 							ctrlVerifyData);
 
 						// *結果
@@ -322,7 +322,7 @@ namespace SolbeTec.Cryptography.Interop
 						// キープロバイダー情報
 						Crypt32Helper.GetCertContextProperty(
 							certContext,
-							Crypt32.CERT.KEY_PROV_INFO_PROP_ID,
+							Crypt32.CERT_KEY_PROV_INFO_PROP_ID,
 							out ptrKeyProv,
 							out _);
 
@@ -449,8 +449,8 @@ namespace SolbeTec.Cryptography.Interop
 				var permission = new StorePermission(StorePermissionFlags.AllFlags);
 				permission.Assert();
 				var numPointer = Crypt32.CertOpenStore(
-					Crypt32.CERT.MEMORY_STORE_PROV_TYPE,
-					Crypt32.CMSG.TYPE_ASN_ENCODING | Crypt32.CMSG.TYPE_PKCS_7_ASN_ENCODING,
+					Crypt32.CERT_STORE_PROV_MEMORY,
+					Crypt32.X509_PKCS_7_ASN_ENCODING,
 					IntPtr.Zero,
 					0x00000200 | 0x00002000, // CERT_STORE_ENUM_ARCHIVED_FLAG | CERT_STORE_CREATE_NEW_FLAG
 					IntPtr.Zero);

@@ -108,7 +108,7 @@ namespace SolbeTec.Cryptography.Interop
 
 			// メッセージハンドラ
 			hMsg = Crypt32.CryptMsgOpenToDecode(
-				Crypt32.CMSG.TYPE_ASN_ENCODING | Crypt32.CMSG.TYPE_PKCS_7_ASN_ENCODING,
+				Crypt32.X509_PKCS_7_ASN_ENCODING,
 				0, 0, IntPtr.Zero, IntPtr.Zero, ref streamInfo);
 
 			if (hMsg == IntPtr.Zero)
@@ -185,8 +185,8 @@ namespace SolbeTec.Cryptography.Interop
 				}
 
 				// メッセージの情報を参照するストアを取得
-				storeHandle = Crypt32.CertOpenStore(Crypt32.CERT.CERT_STORE_PROV_MSG, 
-					Crypt32.CMSG.TYPE_ASN_ENCODING | Crypt32.CMSG.TYPE_PKCS_7_ASN_ENCODING, 
+				storeHandle = Crypt32.CertOpenStore(Crypt32.CERT_STORE_PROV_MSG, 
+					Crypt32.X509_PKCS_7_ASN_ENCODING, 
 					IntPtr.Zero, 
 					0, 
 					hMsg
@@ -202,7 +202,7 @@ namespace SolbeTec.Cryptography.Interop
 				// 署名に使用された証明書を取得
 				certContextPtr = Crypt32.CertGetSubjectCertificateFromStore(
 					storeHandle,
-					Crypt32.CMSG.TYPE_ASN_ENCODING | Crypt32.CMSG.TYPE_PKCS_7_ASN_ENCODING,
+					Crypt32.X509_PKCS_7_ASN_ENCODING,
 					certInfoPtr
 				);
 

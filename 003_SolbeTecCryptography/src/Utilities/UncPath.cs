@@ -18,12 +18,12 @@ namespace SolbeTec.Cryptography.Utilities
         /// Returns the path unchanged. All file and directory access in CmsBroker passes through
         /// here.
         /// </summary>
-        public static string Unc(string path)
+        public static string Unc(this string path)
         {
             return path;
         }
 
-        public static string NoUnc(string path)
+        public static string NoUnc(this string path)
         {
             // EXTENDED_UNC is checked before EXTENDED because it starts with it. Example:
             // @"\\?\UNC\server\share" becomes @"server\share", with no leading backslashes.
@@ -46,7 +46,7 @@ namespace SolbeTec.Cryptography.Utilities
         }
 
         // Create Uri without escaping special character '#'
-        public static Uri UncUri(string path)
+        public static Uri UncUri(this string path)
         {
             // Extended and device prefixes are replaced by a plain "\\". Example:
             // @"\\?\UNC\server\share\a#b" becomes @"\\server\share\a#b" before conversion.
