@@ -42,7 +42,7 @@ namespace SolbeTec.Library.Operations
             try
             {
                 _collectAndUnzipOperationInfo.OperationCaption = "Entpacken...";
-                _collectAndUnzipOperationInfo.OperationCaption = "Entpacken wird vorbereitet.";
+                _collectAndUnzipOperationInfo.OperationDetail = "Entpacken wird vorbereitet.";
                 ProgressMethod(_collectAndUnzipOperationInfo, 0, asyncOp);
 
                 // Only archives whose name contains the tender code, and only at the top level of
