@@ -239,8 +239,10 @@ BOOL CryptMsgGetParam(void *hCryptMsg, DWORD dwParamType, DWORD dwIndex, void *p
 
         int issuerLength = i2d_X509_NAME(issuer, NULL);
         int serialLength = serial_bytes(serial, NULL);
-        if (issuerLength <= 0 || !has_room(pvData, pcbData, sizeof(CERT_INFO) + issuerLength + serialLength))
-            return issuerLength <= 0 ? fail(CRYPT_E_NOT_FOUND) : FALSE;
+        if (issuerLength <= 0)
+            return fail(CRYPT_E_NOT_FOUND);
+        if (!has_room(pvData, pcbData, sizeof(CERT_INFO) + issuerLength + serialLength))
+            return FALSE;
         if (pvData == NULL)
             return TRUE;
 
