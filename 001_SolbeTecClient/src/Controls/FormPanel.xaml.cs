@@ -43,9 +43,18 @@ namespace SolbeTec.Client.Controls
 				MainManager.Instance.StateChanged += MainManager_StateChanged;
 				this.lbFormSelection.ItemsSource = FormManager.GetForms();
 				this.wbFormBrowser.DocumentCompleted += DocumentCompleted;
-				// The browser's ActiveX instance exists once its handle is created.
-				this.wbFormBrowser.HandleCreated += (sender, e) => this._browserEvents = new System.Windows.Forms.AxHost.ConnectionPointCookie(
+				// The browser's ActiveX instance exists once its handle is created; putting the
+				// browser into its host during InitializeComponent usually creates it already.
+				void ConnectBrowserEvents() => this._browserEvents = new System.Windows.Forms.AxHost.ConnectionPointCookie(
 					this.wbFormBrowser.ActiveXInstance, new DWebBrowserEvents2Sink(sdvie_BeforeNavigate2), typeof(DWebBrowserEvents2));
+				if (this.wbFormBrowser.ActiveXInstance != null)
+				{
+					ConnectBrowserEvents();
+				}
+				else
+				{
+					this.wbFormBrowser.HandleCreated += (sender, e) => ConnectBrowserEvents();
+				}
 			}
 		}
 
@@ -264,7 +273,7 @@ namespace SolbeTec.Client.Controls
 						{
 							// Files whose name starts with "archiv_d" are rejected; the bids must
 							// be extracted from the archive first.
-							if (sFilename.StartsWith("archiv_d", StringComparison.InvariantCultureIgnoreCase))
+							if (Path.GetFileName(sFilename).StartsWith("archiv_d", StringComparison.InvariantCultureIgnoreCase))
 							{
 								MessageBoxFactory.ShowErrorBox("Fehler", "Fehler: Die Angebote müssen erst aus dem Archiv extrahiert werden.");
 								return;
