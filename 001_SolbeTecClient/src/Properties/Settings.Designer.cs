@@ -39,7 +39,7 @@ namespace SolbeTec.Client.Properties {
         
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Offers")]
         public string SelectedIndicator {
             get {
                 return ((string)(this["SelectedIndicator"]));
