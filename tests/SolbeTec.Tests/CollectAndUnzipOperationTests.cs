@@ -42,12 +42,30 @@ namespace SolbeTec.Tests
         [Fact]
         public void WithALot_TakesOnlyThatLotsZips()
         {
-            var source = Source("Angebot D412345678 Los 1 Firma A.zip", "Angebot D412345678 Los 12 Firma B.zip");
+            var source = Source("Angebot D412345678 Los 1 Firma A.zip", "Angebot D412345678 Los 12 Firma B.zip",
+                "Angebot D412345678 Firma C Los 1.zip");
             var tender = TenderInfo.CreateFromFolder(source, Folder, "D412345678", "1");
 
             Assert.Null(Run(new CollectAndUnzipOperation { Tender = tender }).Error);
 
-            Assert.Equal("Angebot D412345678 Los 1 Firma A", Assert.Single(tender.Offers).Name);
+            Assert.Equal(new[] { "Angebot D412345678 Firma C Los 1", "Angebot D412345678 Los 1 Firma A" }, tender.Offers.Select(o => o.Name).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void FilesTheOffersOfArchivesWithOfferFolders_RepeatedNestedOrWithoutFolderEntries()
+        {
+            var source = Source();
+            Zip(Path.Combine(source, "Vergabe D412345678 Teil 1.zip"), Entry("E1 Firma/"), Entry("E1 Firma/Anlagen/preise.pdf"));
+            Zip(Path.Combine(source, "Vergabe D412345678 Teil 2.zip"), Entry("E1 Firma/"),
+                Entry("E1 Firma/Nebenangebot/"), Entry("E1 Firma/Nebenangebot/neben.pdf"));
+            var tender = TenderInfo.CreateFromFolder(source, Folder, "D412345678", null);
+
+            Assert.Null(Run(new CollectAndUnzipOperation { Tender = tender }).Error);
+
+            Assert.Equal(new[] { "E1 Firma", "E1 Firma/Nebenangebot" }, tender.Offers.Select(o => o.Name));
+            Assert.Equal("preise.pdf", Assert.Single(tender.Offers[0].Documents).EncryptedFileInfo.Name);
+            Assert.Equal("neben.pdf", Assert.Single(tender.Offers[1].Documents).EncryptedFileInfo.Name);
+            Assert.True(File.Exists(Path.Combine(tender.UnzipTargetDirectory, "E1 Firma", "Anlagen", "preise.pdf")));
         }
 
         [Fact]

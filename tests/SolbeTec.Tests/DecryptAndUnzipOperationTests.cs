@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using SolbeTec.Library.Entities;
 using SolbeTec.Library.Operations;
 using Xunit;
@@ -8,10 +9,10 @@ namespace SolbeTec.Tests
 {
     public class DecryptAndUnzipOperationTests : FolderTest
     {
-        private TenderInfo Tender()
+        private TenderInfo Tender(string dataFile = "D412345678.zip.pkcs7")
         {
             var archive = Path.Combine(Folder, "D412345678.zip.pkcs7");
-            File.Copy(DataFile("D412345678.zip.pkcs7"), archive);
+            File.Copy(DataFile(dataFile), archive);
             return TenderInfo.Create(archive, Folder);
         }
 
@@ -44,6 +45,23 @@ namespace SolbeTec.Tests
             var offer = Assert.Single(tender.Offers);
             Assert.Equal("E1 Firma", offer.Name);
             Assert.Equal("Offer of E1 Firma.\n", File.ReadAllText(Assert.Single(offer.Documents).EncryptedFileInfo.FullName));
+        }
+
+        [Fact]
+        public void FilesNestedAndFolderlessEntriesUnderTheirOffer_AndARerunKeepsTheOffers()
+        {
+            var tender = Tender("folders.zip.pkcs7");
+            var operation = new DecryptAndUnzipOperation { Tender = tender };
+            operation.Certificates.Add(Certificate());
+
+            Assert.Null(Run(operation).Error);
+
+            Assert.Equal(new[] { "E1 Firma", "E1 Firma/Nebenangebot" }, tender.Offers.Select(o => o.Name));
+            Assert.Equal("Prices of E1 Firma.\n", File.ReadAllText(Assert.Single(tender.Offers[0].Documents).EncryptedFileInfo.FullName));
+            Assert.Equal("neben.txt", Assert.Single(tender.Offers[1].Documents).EncryptedFileInfo.Name);
+
+            Assert.Null(Run(operation).Error);
+            Assert.Equal(2, tender.Offers.Count);
         }
     }
 }

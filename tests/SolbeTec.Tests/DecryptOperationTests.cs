@@ -65,6 +65,19 @@ namespace SolbeTec.Tests
         }
 
         [Fact]
+        public void AddRange_ReportsEachAddedDocument()
+        {
+            var documents = new DocumentInfoCollection();
+            var added = new[] { new DocumentInfo(), new DocumentInfo() };
+            System.Collections.IList reported = null;
+            documents.CollectionChanged += (sender, e) => reported = e.NewItems;
+
+            documents.AddRange(added);
+
+            Assert.Equal(added, reported.Cast<DocumentInfo>());
+        }
+
+        [Fact]
         public void WithoutTheCertificate_AsksForItsRecipient()
         {
             var tender = Unpack(Entry("angebot.pdf.pkcs7", File.ReadAllBytes(DataFile("document.pdf.pkcs7"))));

@@ -23,6 +23,7 @@ namespace SolbeTec.Tests
             var tender = TenderInfo.Create("Nachweise_D412345678_Los3_Teil.zip", "out");
 
             Assert.Equal(Path.Combine("out", "D412345678 Bewerbung", "Los 3", "Teil"), tender.TargetDirectory);
+            Assert.Equal(Path.Combine("out", "D412345678 Bewerbung", "Los 3"), TenderInfo.Create("Nachweise_D412345678_Los3.zip", "out").TargetDirectory);
         }
 
         [Fact]

@@ -31,6 +31,24 @@ namespace SolbeTec.Tests
         }
 
         [Fact]
+        public void FilesRepeatedNestedAndFolderlessEntriesUnderTheirOffer_AndARerunKeepsTheOffers()
+        {
+            var archive = Zip(Path.Combine(Folder, "D412345678.zip"), Entry("E1 Firma/"), Entry("E1 Firma/"),
+                Entry("E1 Firma/Nebenangebot/"), Entry("E1 Firma/Nebenangebot/neben.pdf"), Entry("E1 Firma/Anlagen/preise.pdf"));
+            var tender = TenderInfo.Create(archive, Folder);
+
+            Assert.Null(Run(new ZipOperation { Tender = tender }).Error);
+
+            Assert.Equal(new[] { "E1 Firma", "E1 Firma/Nebenangebot" }, tender.Offers.Select(o => o.Name));
+            Assert.Equal("preise.pdf", Assert.Single(tender.Offers[0].Documents).EncryptedFileInfo.Name);
+            Assert.Equal("neben.pdf", Assert.Single(tender.Offers[1].Documents).EncryptedFileInfo.Name);
+            Assert.True(File.Exists(Path.Combine(tender.UnzipTargetDirectory, "E1 Firma", "Anlagen", "preise.pdf")));
+
+            Assert.Null(Run(new ZipOperation { Tender = tender }).Error);
+            Assert.Equal(2, tender.Offers.Count);
+        }
+
+        [Fact]
         public void AnEntryLeavingTheFolder_EndsTheRunWithAnError()
         {
             var archive = Zip(Path.Combine(Folder, "D412345678.zip"), Entry("../x"));

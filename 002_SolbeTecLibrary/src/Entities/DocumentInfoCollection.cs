@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Linq;
 using SolbeTec.Cryptography;
 
 namespace SolbeTec.Library.Entities
@@ -37,13 +38,14 @@ namespace SolbeTec.Library.Entities
             using (BlockReentrancy())
             {
                 int index = Count;
+                var items = collection.ToList();
 
-                (Items as List<DocumentInfo>)?.AddRange(collection);
+                (Items as List<DocumentInfo>)?.AddRange(items);
 
                 OnPropertyChanged(new PropertyChangedEventArgs("Count"));
                 OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
                 // Reports the whole batch starting at the former count as a single Add.
-                OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, collection, index));
+                OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items, index));
             }
         }
 
@@ -70,6 +72,12 @@ namespace SolbeTec.Library.Entities
         {
             Items[index].PropertyChanged -= item_PropertyChanged;
             base.RemoveItem(index);
+        }
+        protected override void SetItem(int index, DocumentInfo item)
+        {
+            Items[index].PropertyChanged -= item_PropertyChanged;
+            item.PropertyChanged += item_PropertyChanged;
+            base.SetItem(index, item);
         }
 
         #endregion Save Deletion

@@ -98,8 +98,7 @@ namespace SolbeTec.Library.Entities
                 if (!Equals(value, _sourceFolderName))
                 {
                     _sourceFolderName = value;
-                    // Raises the change under SourceArchiveName, not under this property's name.
-                    OnPropertyChanged(this, new PropertyChangedEventArgs(nameof(SourceArchiveName)));
+                    OnPropertyChanged(this, new PropertyChangedEventArgs(nameof(SourceFolderName)));
                 }
             }
         }
@@ -210,9 +209,13 @@ namespace SolbeTec.Library.Entities
                 if (lotIndicatorIndex > -1)
                 {
                     lotIndicatorIndex += lotIndicatorWord.Length;
-                    // Lot text runs from after "_Los" to the next underscore, e.g. "x_Los3_Teil"
-                    // gives "Los 3" and subfolder "Teil".
+                    // Lot text runs from after "_Los" to the next underscore or the name's end,
+                    // e.g. "x_Los3_Teil" gives "Los 3" and subfolder "Teil", "x_Los3" gives "Los 3".
                     var lotNrEndPosition = tenderTitle.IndexOf("_", lotIndicatorIndex, StringComparison.InvariantCulture);
+                    if (lotNrEndPosition < 0)
+                    {
+                        lotNrEndPosition = tenderTitle.Length;
+                    }
                     if (lotNrEndPosition > -1)
                     {
                         tenderDirectoryPath = Path.Combine(tenderDirectoryPath, "Los " + tenderTitle.Substring(lotIndicatorIndex, lotNrEndPosition - lotIndicatorIndex));

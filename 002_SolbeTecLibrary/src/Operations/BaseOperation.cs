@@ -80,7 +80,10 @@ namespace SolbeTec.Library.Operations
         /// </summary>
         protected bool TaskCancelled(object taskId)
         {
-            return (_userStateToLifetime[taskId] == null);
+            lock (_userStateToLifetime.SyncRoot)
+            {
+                return (_userStateToLifetime[taskId] == null);
+            }
         }
 
         protected void ProgressMethod(T item, int progressPercentage, AsyncOperation asyncOp)

@@ -56,10 +56,10 @@ namespace SolbeTec.Library.Operations
                 Regex regex = null;
 
                 // With a part number, an archive is taken only if its base name holds "los
-                // <number>" followed by a non-alphanumeric character, so part 1 does not also
-                // match part 12.
+                // <number>" followed by a non-alphanumeric character or the name's end, so part 1
+                // does not also match part 12.
                 if (!string.IsNullOrEmpty(Tender.PartNumber))
-                    regex = new Regex(@"\blos " + Tender.PartNumber + @"[^a-z0-9]",
+                    regex = new Regex(@"\blos " + Tender.PartNumber + @"(?![a-z0-9])",
                         RegexOptions.IgnoreCase);
 
                 for (var j = 0; j < files.Length; j++)
@@ -83,7 +83,7 @@ namespace SolbeTec.Library.Operations
                     if (regex != null && regex.Matches(fn).Count == 0)
                         continue;
 
-                    var archive = new ZipFile(UncPath.Unc(files[j]));
+                    using var archive = new ZipFile(UncPath.Unc(files[j]));
                     var count = Convert.ToInt32(archive.Count);
 
                     var newOfferFlg = IsNewOffer(files[j]);
@@ -125,17 +125,17 @@ namespace SolbeTec.Library.Operations
 
                         if (archive[i].IsDirectory)
                         {
-                            // Old-style archives define offers by top-level directories named like
-                            // "E3 ..."; the key keeps the entry name while a newly created offer
-                            // gets it trimmed of slashes.
+                            // Old-style archives define offers by directories named like "E3 ...";
+                            // key and offer name are the entry name trimmed of slashes.
+                            var offerName = archive[i].Name.Trim(directorySeparatorAndAltDirectorySeparator);
                             if (!newOfferFlg &&
                                 IsOffer(archive[i].Name) &&
-                                !_documents.ContainsKey(archive[i].Name))
+                                !_documents.ContainsKey(offerName))
                             {
-                                OfferInfo o = Tender.Offers.ToList().Find(x => x.Name.Equals(archive[i].Name));
+                                OfferInfo o = Tender.Offers.ToList().Find(x => x.Name.Equals(offerName));
                                 if (o == null)
                                 {
-                                    o = new OfferInfo { Name = archive[i].Name.Trim(directorySeparatorAndAltDirectorySeparator) };
+                                    o = new OfferInfo { Name = offerName };
                                     Tender.Offers.Add(o);
                                 }
 
@@ -166,13 +166,14 @@ namespace SolbeTec.Library.Operations
                                     : new FileInfo(UncPath.Unc(CombineWithinDirectory(Path.Combine(Tender.VerifyTargetDirectory, baseUnzipFolder), archive[i].Name)))
                             };
 
-                            var directoryName = UncPath.Unc(Path.Combine(Tender.UnzipTargetDirectory, baseUnzipFolder));
+                            var directoryName = UncPath.Unc(doc.EncryptedFileInfo.DirectoryName);
 
                             if (!Directory.Exists(directoryName))
                                 Directory.CreateDirectory(directoryName);
 
+                            using (var input = archive.GetInputStream(archive[i]))
                             using (var output = File.Create(UncPath.Unc(doc.EncryptedFileInfo.FullName)))
-                                StreamUtils.Copy(archive.GetInputStream(archive[i]), output, buf);
+                                StreamUtils.Copy(input, output, buf);
                             var finded = false;
 
                             _collectAndUnzipOperationInfo.OperationDetail = doc.EncryptedFileInfo.FullName;
@@ -194,13 +195,11 @@ namespace SolbeTec.Library.Operations
 
                             if (!finded)
                             {
-                                foreach (var key in _documents.Keys)
+                                // Otherwise the longest offer key whose folder holds the entry
+                                // wins, so a nested "E1 Firma/Nebenangebot" gets its own files.
+                                foreach (var key in _documents.Keys.OrderByDescending(k => k.Length))
                                 {
-                                    // Otherwise the first segment of the entry name, up to the
-                                    // first "/", is matched against the offer keys.
-                                    var index = archive[i].Name.IndexOf("/", StringComparison.OrdinalIgnoreCase);
-
-                                    if ((index > -1 ? archive[i].Name.Substring(0, index) : archive[i].Name).Equals(key))
+                                    if (archive[i].Name.StartsWith(key + "/", StringComparison.Ordinal))
                                     {
                                         _documents[key].Add(doc);
                                         finded = true;
@@ -214,9 +213,9 @@ namespace SolbeTec.Library.Operations
                                 }
                             }
                         }
-                        // Integer arithmetic: with 2 files, file j=1, entry i=5 of 10 this gives
-                        // 5*50*1/10 = 25; the first file always reports 0.
-                        ProgressMethod(_collectAndUnzipOperationInfo, i * (100 / files.Length) * j / count, asyncOp);
+                        // Files done plus the share of this one, e.g. with 2 files, file j=1,
+                        // entry i=5 of 10: (100 + 50) / 2 = 75.
+                        ProgressMethod(_collectAndUnzipOperationInfo, (j * 100 + i * 100 / count) / files.Length, asyncOp);
                     }
                 }
 

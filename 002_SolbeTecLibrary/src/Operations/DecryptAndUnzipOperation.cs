@@ -114,7 +114,7 @@ namespace SolbeTec.Library.Operations
 
                     ProgressMethod(operationInfo, 0, asyncOp);
 
-                    var archive = new ZipFile(UncPath.Unc(cmsInfo.UnsignedFileInfo.FullName));
+                    using var archive = new ZipFile(UncPath.Unc(cmsInfo.UnsignedFileInfo.FullName));
                     var count = Convert.ToInt32(archive.Count);
 
                     for (int i = 0; i < count; i++)
@@ -124,13 +124,14 @@ namespace SolbeTec.Library.Operations
 
                         if (archive[i].IsDirectory)
                         {
-                            if (ZipOperation.IsOffer(archive[i].Name) && !_documents.ContainsKey(archive[i].Name))
+                            var offerName = archive[i].Name.Trim(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                            if (ZipOperation.IsOffer(archive[i].Name) && !_documents.ContainsKey(offerName))
                             {
-                                OfferInfo o = Tender.Offers.ToList().Find(x => x.Name.Equals(archive[i].Name));
+                                OfferInfo o = Tender.Offers.ToList().Find(x => x.Name.Equals(offerName));
                                 if (o == null)
                                 {
                                     o = new OfferInfo();
-                                    o.Name = archive[i].Name.Trim(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                                    o.Name = offerName;
                                     Tender.Offers.Add(o);
                                 }
 
@@ -157,20 +158,20 @@ namespace SolbeTec.Library.Operations
                                     : new FileInfo(UncPath.Unc(CombineWithinDirectory(Tender.VerifyTargetDirectory, archive[i].Name)))
                             };
 
-                            if (!Directory.Exists(UncPath.Unc(Tender.UnzipTargetDirectory)))
-                                Directory.CreateDirectory(UncPath.Unc(Tender.UnzipTargetDirectory));
+                            if (!Directory.Exists(UncPath.Unc(doc.EncryptedFileInfo.DirectoryName)))
+                                Directory.CreateDirectory(UncPath.Unc(doc.EncryptedFileInfo.DirectoryName));
 
+                            using (var input = archive.GetInputStream(archive[i]))
                             using (var output = File.Create(UncPath.Unc(doc.EncryptedFileInfo.FullName)))
-                                StreamUtils.Copy(archive.GetInputStream(archive[i]), output, buf);
+                                StreamUtils.Copy(input, output, buf);
                             var finded = false;
 
                             operationInfo.OperationDetail = doc.EncryptedFileInfo.FullName;
 
-                            foreach (var key in _documents.Keys)
+                            // Matching by prefix, longest key first, so a nested offer such as
+                            // "E1 Firma/Nebenangebot" gets its own files.
+                            foreach (var key in _documents.Keys.OrderByDescending(k => k.Length))
                             {
-                                // Matching by prefix: the first key in dictionary order that
-                                // starts the entry name wins, so one key being a prefix of another
-                                // can misfile documents.
                                 if (archive[i].Name.StartsWith(key))
                                 {
                                     _documents[key].Add(doc);

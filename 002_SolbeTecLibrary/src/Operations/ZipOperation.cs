@@ -49,7 +49,7 @@ namespace SolbeTec.Library.Operations
                 ProgressMethod(_zipOperationInfo, 0, asyncOp);
                 var buffer = new byte[4096];
 
-                var archive = new ZipFile(UncPath.Unc(Tender.SourceArchiveName.FullName));
+                using var archive = new ZipFile(UncPath.Unc(Tender.SourceArchiveName.FullName));
                 // Entries are walked by index, so the count is taken once as an int.
                 var archiveCount = Convert.ToInt32(archive.Count);
                 for (var i = 0; i < archiveCount; i++)
@@ -60,23 +60,21 @@ namespace SolbeTec.Library.Operations
                     {
                         if(IsOffer(archive[i].Name))
                         {
+                            // Offer names are stored without leading or trailing separators.
+                            var offerName = archive[i].Name.Trim(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar});
                             // An offer folder may appear more than once; only the first occurrence
                             // registers it.
-                            if (!_documents.ContainsKey(archive[i].Name))
+                            if (!_documents.ContainsKey(offerName))
                             {
-                                var offerInfo = Tender.Offers.ToList().Find(x => x.Name.Equals(archive[i].Name));
+                                var offerInfo = Tender.Offers.ToList().Find(x => x.Name.Equals(offerName));
                                 if (offerInfo == null)
                                 {
-                                    // Offer names are stored without leading or trailing
-                                    // separators.
                                     offerInfo = new OfferInfo
                                     {
-                                        Name = archive[i].Name.Trim(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar})
+                                        Name = offerName
                                     };
                                     Tender.Offers.Add(offerInfo);
                                 }
-                                // Registered under the trimmed name, while the lookup above uses
-                                // the raw entry name with its trailing slash.
                                 _documents.Add(offerInfo.Name, offerInfo.Documents);
                             }
                         }
@@ -99,22 +97,23 @@ namespace SolbeTec.Library.Operations
                                 : new FileInfo(UncPath.Unc(CombineWithinDirectory(Tender.VerifyTargetDirectory, archive[i].Name)))
 
                         };
-                        if (!Directory.Exists(UncPath.Unc(Tender.UnzipTargetDirectory)))
+                        if (!Directory.Exists(UncPath.Unc(cmsInfo.EncryptedFileInfo.DirectoryName)))
                         {
-                            Directory.CreateDirectory(UncPath.Unc(Tender.UnzipTargetDirectory));
+                            Directory.CreateDirectory(UncPath.Unc(cmsInfo.EncryptedFileInfo.DirectoryName));
                         }
+                        using (var inputStream = archive.GetInputStream(archive[i]))
                         using (var outputStream = File.Create(UncPath.Unc(cmsInfo.EncryptedFileInfo.FullName)))
                         {
-                            StreamUtils.Copy(archive.GetInputStream(archive[i]), outputStream, buffer);
+                            StreamUtils.Copy(inputStream, outputStream, buffer);
                         }
                         var found = false;
                         _zipOperationInfo.OperationDetail = cmsInfo.EncryptedFileInfo.FullName;
-                        foreach (var key in _documents.Keys)
+                        // The longest key whose folder holds the entry wins, e.g. "E1 Firma/a.pdf"
+                        // goes to key "E1 Firma" and "E1 Firma/Nebenangebot/b.pdf" to
+                        // "E1 Firma/Nebenangebot".
+                        foreach (var key in _documents.Keys.OrderByDescending(k => k.Length))
                         {
-                            var slash = archive[i].Name.IndexOf("/", StringComparison.OrdinalIgnoreCase);
-                            // Matches on the part before the first slash, e.g. "E1 Firma/a.pdf"
-                            // goes to key "E1 Firma".
-                            if ((slash > -1 ? archive[i].Name.Substring(0, slash) : archive[i].Name).Equals(key))
+                            if (archive[i].Name.StartsWith(key + "/", StringComparison.Ordinal))
                             {
                                 _documents[key].Add(cmsInfo);
                                 found = true;
