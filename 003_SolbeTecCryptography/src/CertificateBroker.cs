@@ -36,15 +36,22 @@ namespace SolbeTec.Cryptography
 
             foreach (RecipientInfo recipient in recipients)
             {
-                // Assumes each recipient is identified by issuer and serial number. A recipient
-                // identified by subject key identifier makes this cast throw InvalidCastException.
-                var issuerInfo = (System.Security.Cryptography.Xml.X509IssuerSerial)recipient.RecipientIdentifier.Value;
-                // validOnly is false, so expired or untrusted certificates still count as matches.
-                X509Certificate2Enumerator certificateEnumerator =
-                    certificates
-                    .Find(X509FindType.FindByIssuerDistinguishedName, issuerInfo.IssuerName, false)
-                    .Find(X509FindType.FindBySerialNumber, issuerInfo.SerialNumber, false)
-                    .GetEnumerator();
+                // A recipient is identified by subject key identifier, or else by issuer and serial
+                // number. validOnly is false, so expired or untrusted certificates still count as
+                // matches.
+                X509Certificate2Collection matches;
+                if (recipient.RecipientIdentifier.Type == SubjectIdentifierType.SubjectKeyIdentifier)
+                {
+                    matches = certificates.Find(X509FindType.FindBySubjectKeyIdentifier, recipient.RecipientIdentifier.Value, false);
+                }
+                else
+                {
+                    var issuerInfo = (System.Security.Cryptography.Xml.X509IssuerSerial)recipient.RecipientIdentifier.Value;
+                    matches = certificates
+                        .Find(X509FindType.FindByIssuerDistinguishedName, issuerInfo.IssuerName, false)
+                        .Find(X509FindType.FindBySerialNumber, issuerInfo.SerialNumber, false);
+                }
+                X509Certificate2Enumerator certificateEnumerator = matches.GetEnumerator();
 
                 while (certificateEnumerator.MoveNext())
                 {

@@ -160,7 +160,7 @@ namespace SolbeTec.Cryptography
                                     // A certificate was found, so asking for another one would not
                                     // help.
                                     this._document.IsCertificateRequired = false;
-                                    throw new Exception(cex.Message);
+                                    throw new Exception(cex.Message, cex);
                                 }
                             }
                             else
@@ -238,6 +238,12 @@ namespace SolbeTec.Cryptography
                     this._document.EncryptedState = EncryptionStatus.Unencrypted;
                     return;
                 }
+                catch (Exception)
+                {
+                    encryptedFileStream.Close();
+                    unencryptedFileStream.Close();
+                    throw;
+                }
 
                 if (envelopedCmsHelper.RecipientInfos.Count > 0)
                 {
@@ -303,6 +309,11 @@ namespace SolbeTec.Cryptography
                         }
                     }
                 }
+                else
+                {
+                    encryptedFileStream.Close();
+                    unencryptedFileStream.Close();
+                }
             }
         }
 
@@ -354,7 +365,10 @@ namespace SolbeTec.Cryptography
                 {
                     this._document.IsCertificateRequired = false;
                     this._document.SignedState = SignatureStatus.VerifyFailed;
-                    // Only an empty leftover output is removed after a failed verification.
+                    // Only an empty leftover output is removed after a failed verification; the
+                    // streams are closed first, as File.Create holds the target open.
+                    unencryptedFileStream?.Close();
+                    unsignedFileStream?.Close();
                     if (this._document.UnsignedFileInfo.Exists && this._document.UnsignedFileInfo.Length == 0)
                     {
                         this._document.UnsignedFileInfo.Delete();

@@ -9,19 +9,21 @@ namespace SolbeTec.Tests
 {
     public class CertificateBrokerTests
     {
-        private static RecipientInfoCollection Recipients()
+        private static RecipientInfoCollection Recipients(string dataFile = "document.pdf.pkcs7")
         {
             var envelope = new EnvelopedCms();
-            envelope.Decode(File.ReadAllBytes(DataFile("document.pdf.pkcs7")));
+            envelope.Decode(File.ReadAllBytes(DataFile(dataFile)));
             return envelope.RecipientInfos;
         }
 
-        [Fact]
-        public void FindAssociatedCertificate_FindsTheRecipientsCertificateWithItsKey()
+        [Theory]
+        [InlineData("document.pdf.pkcs7")]
+        [InlineData("ski.pdf.pkcs7")]
+        public void FindAssociatedCertificate_FindsTheRecipientsCertificateWithItsKey(string dataFile)
         {
             var certificate = Certificate();
 
-            var result = CertificateBroker.FindAssociatedCertificate(Recipients(), new X509Certificate2Collection(certificate));
+            var result = CertificateBroker.FindAssociatedCertificate(Recipients(dataFile), new X509Certificate2Collection(certificate));
 
             Assert.Equal(certificate.Thumbprint, result.Certificate.Thumbprint);
             Assert.True(result.HasPrivateKey);

@@ -65,6 +65,18 @@ namespace SolbeTec.Tests
         }
 
         [Fact]
+        public void AMessageThatIsNotSignedOrHasNoSigner_IsNotVerified()
+        {
+            var tender = Unpack(Entry("data.p7", File.ReadAllBytes(DataFile("data.p7"))),
+                Entry("certsonly.p7", File.ReadAllBytes(DataFile("certsonly.p7"))));
+
+            Assert.Null(Run(new DecryptOperation { Tender = tender }).Error);
+
+            Assert.Equal(SignatureStatus.Unsigned, Document(tender, "data.p7").SignedState);
+            Assert.Equal(SignatureStatus.VerifyFailed, Document(tender, "certsonly.p7").SignedState);
+        }
+
+        [Fact]
         public void AddRange_ReportsEachAddedDocument()
         {
             var documents = new DocumentInfoCollection();

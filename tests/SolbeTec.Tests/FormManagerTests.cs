@@ -1,6 +1,7 @@
 using System.Linq;
 using SolbeTec.Client;
 using SolbeTec.Client.Helper;
+using SolbeTec.Cryptography.Utilities;
 using SolbeTec.Library.Entities;
 using Xunit;
 
@@ -24,6 +25,12 @@ namespace SolbeTec.Tests
             manager.Remove(FormType.Help);
 
             Assert.Equal(new[] { "Start", "Report", "Help B" }, FormManager.GetForms().Select(f => f.Title));
+        }
+
+        [Fact]
+        public void NoUnc_KeepsTheServerOfAnExtendedUncPath()
+        {
+            Assert.Equal(@"\\server\share\Start.htm", @"\\?\UNC\server\share\Start.htm".NoUnc());
         }
 
         [Fact]

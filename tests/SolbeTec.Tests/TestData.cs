@@ -14,7 +14,9 @@ namespace SolbeTec.Tests
     /// The data under Data/ was made once with openssl: test.pfx holds a self-signed certificate
     /// and its key (legacy PBE-SHA1-3DES, password "test"); document.pdf.pkcs7 is the signed text
     /// "Offer document of E1 Firma.\n" encrypted for it, altered.pdf.pkcs7 the same with its
-    /// signed content changed, D412345678.zip.pkcs7 a signed zip (D412345678.htm,
+    /// signed content changed, ski.pdf.pkcs7 the bare text encrypted for it named by its subject key
+    /// identifier, data.p7 that text as a CMS data message, certsonly.p7 a signed message with
+    /// the certificate and no signer, D412345678.zip.pkcs7 a signed zip (D412345678.htm,
     /// "E1 Firma/angebot.txt") encrypted for it twice, and folders.zip.pkcs7 a signed zip with the
     /// folders "E1 Firma/" and "E1 Firma/Nebenangebot/" (neben.txt) and the file
     /// "E1 Firma/Anlagen/preise.txt" without its folder, encrypted for it once.

@@ -22,7 +22,8 @@ namespace SolbeTec.Client.Controls
 
         /// <summary>
         /// Setting this also binds the recipient list box. CheckFile walks this list, so it must be
-        /// set before Check or OK is used, and each item's Value must be an X509IssuerSerial.
+        /// set before Check or OK is used; each item names a subject key identifier or an
+        /// X509IssuerSerial.
         /// </summary>
         private List<SubjectIdentifier>     _recipients;
         public List<SubjectIdentifier>      Recipients
@@ -64,8 +65,8 @@ namespace SolbeTec.Client.Controls
         #region Methods
         
         /// <summary>
-        /// Looks for a certificate in the PKCS#12 file that matches one recipient by issuer name
-        /// and serial number and that has a private key. It tries a store-based load first, then a
+        /// Looks for a certificate in the PKCS#12 file that matches one recipient by subject key
+        /// identifier or by issuer name and serial number and that has a private key. It tries a store-based load first, then a
         /// single X509Certificate2 load. Errors are stored in the result instead of being thrown.
         /// </summary>
         private CheckFileResult CheckFile(string fileName, ref string password)
@@ -107,10 +108,12 @@ namespace SolbeTec.Client.Controls
                     bool found = false;
                     foreach (SubjectIdentifier recipient in Recipients)
                     {
-                        X509IssuerSerial issuerSerial = (X509IssuerSerial)recipient.Value;
-                        // Filters by issuer first, then by serial number. Passing false for
-                        // validOnly means expired or untrusted certificates still match.
-                        X509Certificate2Enumerator enumerator = store.Certificates.Find(X509FindType.FindByIssuerDistinguishedName, issuerSerial.IssuerName, false).Find(X509FindType.FindBySerialNumber, issuerSerial.SerialNumber, false).GetEnumerator();
+                        // Filters by subject key identifier, or by issuer first, then by serial
+                        // number. Passing false for validOnly means expired or untrusted
+                        // certificates still match.
+                        X509Certificate2Enumerator enumerator = (recipient.Type == SubjectIdentifierType.SubjectKeyIdentifier
+                            ? store.Certificates.Find(X509FindType.FindBySubjectKeyIdentifier, recipient.Value, false)
+                            : store.Certificates.Find(X509FindType.FindByIssuerDistinguishedName, ((X509IssuerSerial)recipient.Value).IssuerName, false).Find(X509FindType.FindBySerialNumber, ((X509IssuerSerial)recipient.Value).SerialNumber, false)).GetEnumerator();
                         while (enumerator.MoveNext())
                         {
                             X509Certificate2 cert = enumerator.Current;
@@ -158,10 +161,12 @@ namespace SolbeTec.Client.Controls
                     {
                         foreach (SubjectIdentifier recipient in Recipients)
                         {
-                            X509IssuerSerial issuerSerial = (X509IssuerSerial)recipient.Value;
                             // Issuer and serial are compared as plain strings, so both sides must
                             // use the same text form to match.
-                            if ((x509.IssuerName.Name == issuerSerial.IssuerName) && (x509.SerialNumber == issuerSerial.SerialNumber) && x509.HasPrivateKey)
+                            bool matches = recipient.Type == SubjectIdentifierType.SubjectKeyIdentifier
+                                ? new X509Certificate2Collection(x509).Find(X509FindType.FindBySubjectKeyIdentifier, recipient.Value, false).Count > 0
+                                : (x509.IssuerName.Name == ((X509IssuerSerial)recipient.Value).IssuerName) && (x509.SerialNumber == ((X509IssuerSerial)recipient.Value).SerialNumber);
+                            if (matches && x509.HasPrivateKey)
                             {
                                 certificate = x509;
                                 ret.Result = true;

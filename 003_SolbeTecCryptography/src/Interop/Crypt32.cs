@@ -61,7 +61,7 @@ namespace SolbeTec.Cryptography.Interop
 		public enum CMSG : int
 		{
 			TYPE_PARAM = 1,
-			ENCODED_SIGNER = 8,
+			ENCODED_SIGNER = 28,
 			ENVELOPE_ALGORITHM_PARAM = 15,
 			/// <summary>
 			/// The CTRL_* members share numeric values with the *_PARAM members, for example

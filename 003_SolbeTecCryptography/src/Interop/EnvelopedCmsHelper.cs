@@ -106,6 +106,7 @@ namespace SolbeTec.Cryptography.Interop
 
 					throw new Win32Exception(Marshal.GetLastWin32Error());
 				}
+				_msgHandle = IntPtr.Zero;
 
 				decodedFile.Close();
 				throw new DecodingFailedException(ex.Message, ex);
@@ -136,6 +137,8 @@ namespace SolbeTec.Cryptography.Interop
 
 					var constructors = typeof(RecipientInfoCollection).GetConstructors(BindingFlags.NonPublic | BindingFlags.Instance);
 					RecipientInfos = constructors[2].Invoke(new[] { msgHandle }) as RecipientInfoCollection;
+					// The message handle stays this helper's to close, not the wrapper's.
+					((SafeHandle)msgHandle).SetHandleAsInvalid();
 				}
 			}
 			catch (Exception ex)
@@ -174,6 +177,7 @@ namespace SolbeTec.Cryptography.Interop
 
 					throw new Win32Exception(Marshal.GetLastWin32Error());
 				}
+				_msgHandle = IntPtr.Zero;
 			}
 		}
 
@@ -241,8 +245,8 @@ namespace SolbeTec.Cryptography.Interop
 						}
 						catch (Win32Exception ex)
 						{
-							// CRYPT_E_INVALID_MSG_TYPE
-							if (ex.ErrorCode != unchecked((int)0x80091010))
+							// CRYPT_E_STREAM_MSG_NOT_READY
+							if (ex.NativeErrorCode != unchecked((int)0x80091010))
 							{
 								Debug.WriteLine(new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -439,7 +443,7 @@ namespace SolbeTec.Cryptography.Interop
 				// *記録しない
 			}
 
-			if ((col.Count <= 0) && (extraStore.Count <= 0))
+			if ((col.Count <= 0) && (extraStore == null || extraStore.Count <= 0))
 			{
 				throw new Exception("No certificates found.");
 			}

@@ -74,11 +74,19 @@ namespace SolbeTec.Cryptography.Interop
 						if (SignerInfoCountPtr != IntPtr.Zero) Marshal.FreeHGlobal(SignerInfoCountPtr);
 					}
 
+					// A signed message without a signer has no signature to check.
+					if (nSignerInfoCount == 0) throw new Win32Exception(unchecked((int)0x8009200E)); // CRYPT_E_NO_SIGNER
+
 					// 全ての署名者の署名を確認
 					for (int i = 0; i < nSignerInfoCount; ++i)
 					{
 						CheckSignature(msgHandle, i);
 					}
+				}
+				else
+				{
+					// Any other message type carries no signature: it counts as not signed.
+					throw new DecodingFailedException("Message is not signed.", null);
 				}
 			}
 			finally
@@ -154,6 +162,8 @@ namespace SolbeTec.Cryptography.Interop
 				}
 				finally
 				{
+					// The native side holds the callback until the last update.
+					GC.KeepAlive(streamInfo.pfnStreamOutput);
 					// *最後に開いたファイルを閉じます
 					decodedFile?.Close();
 				}
@@ -272,7 +282,8 @@ namespace SolbeTec.Cryptography.Interop
 				if (_mCallbackFile?.SafeFileHandle == null) 
 					return true;
 
-				Crypt32.WriteFile(_mCallbackFile.SafeFileHandle.DangerousGetHandle(), pbData, cbData, out _, IntPtr.Zero);
+				if (!Crypt32.WriteFile(_mCallbackFile.SafeFileHandle.DangerousGetHandle(), pbData, cbData, out _, IntPtr.Zero))
+					return false;
 			}
 			finally
 			{

@@ -26,10 +26,10 @@ namespace SolbeTec.Cryptography.Utilities
         public static string NoUnc(this string path)
         {
             // EXTENDED_UNC is checked before EXTENDED because it starts with it. Example:
-            // @"\\?\UNC\server\share" becomes @"server\share", with no leading backslashes.
+            // @"\\?\UNC\server\share" becomes @"\\server\share".
             if (path.StartsWith(EXTENDED_UNC, StringComparison.Ordinal))
             {
-                return path.Substring(EXTENDED_UNC.Length);
+                return PREFIX + path.Substring(EXTENDED_UNC.Length);
             }
 
             if (path.StartsWith(EXTENDED, StringComparison.Ordinal))
@@ -48,19 +48,20 @@ namespace SolbeTec.Cryptography.Utilities
         // Create Uri without escaping special character '#'
         public static Uri UncUri(this string path)
         {
-            // Extended and device prefixes are replaced by a plain "\\". Example:
-            // @"\\?\UNC\server\share\a#b" becomes @"\\server\share\a#b" before conversion.
+            // The extended UNC prefix is replaced by a plain "\\", the extended and device prefixes
+            // of a local path are dropped. Example: @"\\?\UNC\server\share\a#b" becomes
+            // @"\\server\share\a#b" and @"\\?\C:\a#b" becomes @"C:\a#b" before conversion.
             if (path.StartsWith(EXTENDED_UNC, StringComparison.Ordinal))
             {
                 path = PREFIX + path.Substring(EXTENDED_UNC.Length);
             }
             else if (path.StartsWith(EXTENDED, StringComparison.Ordinal))
             {
-                path = PREFIX + path.Substring(EXTENDED.Length);
+                path = path.Substring(EXTENDED.Length);
             }
             else if (path.StartsWith(DEVICE, StringComparison.Ordinal))
             {
-                path = PREFIX + path.Substring(DEVICE.Length);
+                path = path.Substring(DEVICE.Length);
             }
 
             // Make sure we have enough room.
