@@ -64,9 +64,8 @@ namespace SolbeTec.Client
         #region private members
         private void Initialize()
         {
-            // GetFullPath resolves against the current working directory, not the executable's
-            // folder.
-            string path = Path.GetFullPath("./Pages/Start.htm");
+            // The pages lie beside the executable, whatever the working directory.
+            string path = Path.Combine(Deployment.GetDataDirectory(), "Pages", "Start.htm");
             // A missing page file is skipped silently, so Find returns null for that type.
             if (File.Exists(path))
             {
@@ -79,7 +78,7 @@ namespace SolbeTec.Client
                 this.Forms.Add(item);
             }
 
-            path = Path.GetFullPath("./Pages/help.htm");
+            path = Path.Combine(Deployment.GetDataDirectory(), "Pages", "help.htm");
             if (File.Exists(path))
             {
                 FormInfo item = new FormInfo(FormType.Help)

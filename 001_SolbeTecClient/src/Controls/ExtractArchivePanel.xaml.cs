@@ -66,7 +66,7 @@ namespace SolbeTec.Client.Controls
 					tblMessages.Text = CodeBehindLanguageManager.Instance["BI_Code"] + sBICode + "\r\n";
 					tblMessages.Text += CodeBehindLanguageManager.Instance["Archive_Opening"] + sFile + "\r\n";
 
-					ZipFile zf = new ZipFile(UncPath.Unc(sFile));
+					using ZipFile zf = new ZipFile(UncPath.Unc(sFile));
 					bool bFoundParts = false;
 
 					List<PartEntry> lsTnaParts = new List<PartEntry>();
@@ -370,6 +370,12 @@ namespace SolbeTec.Client.Controls
 								foreach (OfferEntry offer in company.Offers)
 								{
 									string sZip = sOffer + " " + offer.Name + ".zip";
+									// Companies that agree in the name's first 40 characters get a
+									// number, so no offer archive overwrites another.
+									for (int n = 2; File.Exists(UncPath.Unc(Path.Combine(sOfferDir, sZip))); n++)
+									{
+										sZip = sOffer + " " + n + " " + offer.Name + ".zip";
+									}
 									tblMessages.Text += sZip + "\r\n";
 
 									using (ZipOutputStream outStream = new ZipOutputStream(File.Create(UncPath.Unc(Path.Combine(sOfferDir, sZip)))))

@@ -192,7 +192,7 @@ namespace SolbeTec.Client.Controls
 			if (this.wbFormBrowser.Document != null)
 			{
 				Encoding encoding = Encoding.GetEncoding(this.wbFormBrowser.Document.Encoding);
-				NameValueCollection parseData = HttpUtility.ParseQueryString(HttpUtility.UrlDecode(postData as byte[] ?? new byte[0], encoding));
+				NameValueCollection parseData = HttpUtility.ParseQueryString(encoding.GetString(postData as byte[] ?? new byte[0]), encoding);
 				if (parseData.HasKeys())
 				{
 					TenderInfo ti;

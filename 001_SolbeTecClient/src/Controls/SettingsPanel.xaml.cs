@@ -172,7 +172,7 @@ namespace SolbeTec.Client.Controls
 				// The WinForms dialog is given this WPF window's handle as owner so it stays modal
 				// to it.
 				IntPtr? handle = (PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource).Handle;
-				if (System.Windows.Forms.DialogResult.OK == fbd.ShowDialog(System.Windows.Forms.Control.FromHandle(handle.Value)))
+				if (System.Windows.Forms.DialogResult.OK == fbd.ShowDialog(new DialogOwner(handle.Value)))
 				{
 					this._defaultFolder = fbd.SelectedPath;
 					this.tbDefaultFolder.Text = this._defaultFolder.Get();

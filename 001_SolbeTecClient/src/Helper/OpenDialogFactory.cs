@@ -54,13 +54,13 @@ namespace SolbeTec.Client.Helper
                 ofd.ValidateNames = false;
 
                 var mainWindow = System.Windows.Application.Current?.MainWindow;
-                // With no main window or no HWND the handle is zero, and Control.FromHandle then
-                // yields null, showing the dialog without an owner.
+                // With no main window or no HWND the handle is zero, and the dialog shows without
+                // an owner.
                 var handle = mainWindow == null
                     ? IntPtr.Zero
                     : (PresentationSource.FromVisual(mainWindow) as HwndSource)?.Handle ?? IntPtr.Zero;
 
-                 var dResult = ofd.ShowDialog(Control.FromHandle(handle));
+                 var dResult = ofd.ShowDialog(new DialogOwner(handle));
 
                 // Cancel or close returns an empty string rather than null.
                 fileName = dResult == DialogResult.OK
@@ -89,7 +89,7 @@ namespace SolbeTec.Client.Helper
                     ? IntPtr.Zero
                     : (PresentationSource.FromVisual(mainWindow) as HwndSource)?.Handle ?? IntPtr.Zero;
 
-                if (folderBrowser.ShowDialog(Control.FromHandle(handle)) == DialogResult.OK)
+                if (folderBrowser.ShowDialog(new DialogOwner(handle)) == DialogResult.OK)
                 {
                     folder = folderBrowser.SelectedPath;
                     // The setting is written and saved only when the choice differs from the

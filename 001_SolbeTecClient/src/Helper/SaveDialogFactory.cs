@@ -99,7 +99,7 @@ namespace SolbeTec.Client.Helper
                 // Requires a main window with a window handle; there is no fallback as in
                 // OpenDialogFactory.
                 IntPtr handle = (PresentationSource.FromVisual(System.Windows.Application.Current.MainWindow) as HwndSource).Handle;
-                var dResult = sfd.ShowDialog(Control.FromHandle(handle));
+                var dResult = sfd.ShowDialog(new DialogOwner(handle));
 
                 // Cancel returns an empty string rather than null.
                 filename = dResult == DialogResult.OK

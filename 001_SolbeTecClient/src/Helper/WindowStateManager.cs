@@ -105,13 +105,15 @@ namespace SolbeTec.Client.Helper
                 var upperRightIsInThisScreen = false;
                 var lowerLeftIsInThisScreen = false;
                 var lowerRightIsInThisScreen = false;
-                // All four corners must lie on some screen, though not necessarily the same one.
+                // All four corners must lie on some screen, though not necessarily the same one. The
+                // far corners are the window's last pixels, so a window flush with a screen's right
+                // or bottom edge fits.
                 for (int idx = 0; idx < screens.Length; idx++)
                 {
                     upperLeftIsInThisScreen |= screens[idx].Bounds.Contains(locationX, locationY);
-                    upperRightIsInThisScreen |= screens[idx].Bounds.Contains(locationX + sizeX, locationY);
-                    lowerLeftIsInThisScreen |= screens[idx].Bounds.Contains(locationX, locationY + sizeY);
-                    lowerRightIsInThisScreen |= screens[idx].Bounds.Contains(locationX + sizeX, locationY + sizeY);
+                    upperRightIsInThisScreen |= screens[idx].Bounds.Contains(locationX + sizeX - 1, locationY);
+                    lowerLeftIsInThisScreen |= screens[idx].Bounds.Contains(locationX, locationY + sizeY - 1);
+                    lowerRightIsInThisScreen |= screens[idx].Bounds.Contains(locationX + sizeX - 1, locationY + sizeY - 1);
                 }
                 // Non-short-circuit & is used; every flag is already computed, so the result is
                 // the same as &&.
