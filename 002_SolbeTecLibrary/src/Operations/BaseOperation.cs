@@ -24,7 +24,11 @@ namespace SolbeTec.Library.Operations
 
         public void CancelAsync(object taskId)
         {
-            var asyncOp = _userStateToLifetime[taskId] as AsyncOperation;
+            AsyncOperation asyncOp;
+            lock (_userStateToLifetime.SyncRoot)
+            {
+                asyncOp = _userStateToLifetime[taskId] as AsyncOperation;
+            }
             if (asyncOp != null)
             {
                 // Cancelling only removes the id; the worker sees it through TaskCancelled and
