@@ -66,8 +66,9 @@ namespace SolbeTec.Client.Controls
         
         /// <summary>
         /// Looks for a certificate in the PKCS#12 file that matches one recipient by subject key
-        /// identifier or by issuer name and serial number and that has a private key. It tries a store-based load first, then a
-        /// single X509Certificate2 load. Errors are stored in the result instead of being thrown.
+        /// identifier or by issuer name and serial number and that has a private key. It tries a
+        /// store-based load first, then a single X509Certificate2 load. Errors are stored in the
+        /// result instead of being thrown.
         /// </summary>
         private CheckFileResult CheckFile(string fileName, ref string password)
         {
