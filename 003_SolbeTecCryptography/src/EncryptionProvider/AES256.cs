@@ -16,7 +16,7 @@ namespace SolbeTec.Cryptography.EncryptionProvider
         {
             byte[] result = null;
 
-            RijndaelManaged decryptionKey = new RijndaelManaged
+            RijndaelManaged rijndael = new RijndaelManaged
             {
                 KeySize = 256,
                 BlockSize = 128
@@ -42,19 +42,18 @@ namespace SolbeTec.Cryptography.EncryptionProvider
 
                 Array.Copy(decodedEnvelopedCms.ContentEncryptionAlgorithm.Parameters, 2, iv, 0, 16);
 
-                decryptionKey.Key = key;
+                rijndael.Key = key;
 
-                ICryptoTransform cryptoTransform = decryptionKey.CreateDecryptor(key, iv);
+                ICryptoTransform cryptoTransform = rijndael.CreateDecryptor(key, iv);
 
                 /*
                  * Only the whole blocks of the ciphertext are decrypted.
                  */
                 int numberOfBytes = decodedEnvelopedCms.ContentInfo.Content.Length;
-                // Despite its name, this is a byte count. Example: 1000 content bytes with 16-byte
-                // blocks gives 1000 - 8 = 992.
-                int ciphertextBits = numberOfBytes - numberOfBytes % (decryptionKey.BlockSize / 8);
+                // Example: 1000 content bytes with 16-byte blocks gives 1000 - 8 = 992.
+                int ciphertextLength = numberOfBytes - numberOfBytes % (rijndael.BlockSize / 8);
 
-                using (MemoryStream encryptedStream = new MemoryStream(decodedEnvelopedCms.ContentInfo.Content, 0, ciphertextBits))
+                using (MemoryStream encryptedStream = new MemoryStream(decodedEnvelopedCms.ContentInfo.Content, 0, ciphertextLength))
                 using (MemoryStream decryptedStream = new MemoryStream())
                 using (CryptoStream decryptStream = new CryptoStream(encryptedStream, cryptoTransform, CryptoStreamMode.Read))
                 {

@@ -464,10 +464,10 @@ namespace SolbeTec.Cryptography.Interop
 				// Splits the first byte by 40. Byte 0x2A (42) gives 1 and 2. A first arc of 2 with
 				// a second arc of 40 or more decodes as a different pair, because the division
 				// assumes the second arc is below 40.
-				value1 = (byte)((uint)value / 40);
+				value1 = (byte)(value / 40);
 				sb.Append(value1.ToString());
 				sb.Append(".");
-				value1 = (byte)((uint)value % 40);
+				value1 = (byte)(value % 40);
 				sb.Append(value1.ToString());
 
 				ulong value0 = 0;
@@ -540,10 +540,7 @@ namespace SolbeTec.Cryptography.Interop
 
 				if (ptrDecodedOctetString != IntPtr.Zero)
 				{
-					Crypt32.CRYPT_DATA_BLOB blob =
-						 (Crypt32.CRYPT_DATA_BLOB)Marshal.PtrToStructure(
-							ptrDecodedOctetString,
-							typeof(Crypt32.CRYPT_DATA_BLOB));
+					Crypt32.CRYPT_DATA_BLOB blob = PtrToStructure<Crypt32.CRYPT_DATA_BLOB>(ptrDecodedOctetString);
 
 					result = DataBlobToByteArray(blob);
 				}
@@ -638,7 +635,7 @@ namespace SolbeTec.Cryptography.Interop
 				Crypt32.X509_PKCS_7_ASN_ENCODING,
 				(IntPtr)(long)type,
 				obj,
-				(int)obj.Length,
+				obj.Length,
 				0,
 				IntPtr.Zero,
 				ref size))
@@ -655,7 +652,7 @@ namespace SolbeTec.Cryptography.Interop
 					Crypt32.X509_PKCS_7_ASN_ENCODING,
 					(IntPtr)(long)type,
 					obj,
-					(int)obj.Length,
+					obj.Length,
 					0,
 					ptrDecodedObj,
 					ref size))

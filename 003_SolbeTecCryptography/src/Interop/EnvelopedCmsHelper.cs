@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Permissions;
-using SolbeTec.Cryptography.Interop;
 
 namespace SolbeTec.Cryptography.Interop
 {
@@ -245,8 +244,7 @@ namespace SolbeTec.Cryptography.Interop
 						}
 						catch (Win32Exception ex)
 						{
-							// CRYPT_E_STREAM_MSG_NOT_READY
-							if (ex.NativeErrorCode != unchecked((int)0x80091010))
+							if (ex.NativeErrorCode != Crypt32.CRYPT_E_STREAM_MSG_NOT_READY)
 							{
 								Debug.WriteLine(new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -288,20 +286,20 @@ namespace SolbeTec.Cryptography.Interop
 				if (pParam != IntPtr.Zero) Marshal.FreeHGlobal(pParam);
 			}
 
-			int countDecryptParams = 0;
-			for (var iLoop = 0; iLoop < recipientCount; iLoop++)
+			int failedRecipientCount = 0;
+			for (var recipientIndex = 0; recipientIndex < recipientCount; recipientIndex++)
 			{
 				// 初期化
-				var ctrlVerifyData = IntPtr.Zero;
+				var recipientCertInfo = IntPtr.Zero;
 				var certContext = IntPtr.Zero;
 				var ptrKeyProv = IntPtr.Zero;
 				try
 				{
 					Crypt32Helper.GetParam(
 						hMsg,
-						Crypt32.CMSG.CTRL_VERIFY_SIGNATURE_EX,
-						iLoop,
-						out ctrlVerifyData,
+						Crypt32.CMSG.RECIPIENT_INFO_PARAM,
+						recipientIndex,
+						out recipientCertInfo,
 						out _);
 
 					// ストア取得
@@ -313,7 +311,7 @@ namespace SolbeTec.Cryptography.Interop
 						certContext = Crypt32.CertGetSubjectCertificateFromStore(
 							storeHandle,
 							Crypt32.X509_PKCS_7_ASN_ENCODING,
-							ctrlVerifyData);
+							recipientCertInfo);
 
 						// *結果
 						if (certContext == IntPtr.Zero)
@@ -334,13 +332,13 @@ namespace SolbeTec.Cryptography.Interop
 
 						// プロバイダーハンドル
 						IntPtr hProvider;
-						var acquireData = Win32.CryptAcquireContext(
+						var acquired = Win32.CryptAcquireContext(
 							out hProvider,
 							keyProvInfo.pwszContainerName, // コンテナー名
 							keyProvInfo.pwszProvName, // プロバイダー名
 							keyProvInfo.dwProvType, // int
 							0);
-						if (acquireData == false)
+						if (acquired == false)
 						{
 							Debug.WriteLine(new Win32Exception(Marshal.GetLastWin32Error()));
 
@@ -353,7 +351,7 @@ namespace SolbeTec.Cryptography.Interop
 							cbSize = Marshal.SizeOf(typeof(Crypt32.CMSG_CTRL_DECRYPT_PARA)),
 							hCryptProvOrNCryptKey = hProvider,
 							dwKeySpec = keyProvInfo.dwKeySpec,
-							dwRecipientIndex = iLoop
+							dwRecipientIndex = recipientIndex
 						};
 						var res = Crypt32.CryptMsgControl(
 							hMsg,
@@ -373,10 +371,10 @@ namespace SolbeTec.Cryptography.Interop
 					catch (Exception)
 					{
 						// 復号できなった数
-						countDecryptParams++;
+						failedRecipientCount++;
 
 						// *エラー
-						Debug.WriteLine("Failed to decryptor(" + (iLoop + 1).ToString() + "/" + recipientCount + ").");
+						Debug.WriteLine("Failed to decryptor(" + (recipientIndex + 1).ToString() + "/" + recipientCount + ").");
 					}
 					finally
 					{
@@ -403,12 +401,12 @@ namespace SolbeTec.Cryptography.Interop
 				finally
 				{
 					// *ポインタの解放
-					if (ctrlVerifyData != IntPtr.Zero) Marshal.FreeHGlobal(ctrlVerifyData);
+					if (recipientCertInfo != IntPtr.Zero) Marshal.FreeHGlobal(recipientCertInfo);
 				}
 			}
 
 			// 試行回数 == 復号失敗数
-			if (countDecryptParams == recipientCount)
+			if (failedRecipientCount == recipientCount)
 			{
 				throw new Exception("No Decrypter.");
 			}
@@ -452,27 +450,27 @@ namespace SolbeTec.Cryptography.Interop
 			{
 				var permission = new StorePermission(StorePermissionFlags.AllFlags);
 				permission.Assert();
-				var numPointer = Crypt32.CertOpenStore(
+				var storeHandle = Crypt32.CertOpenStore(
 					Crypt32.CERT_STORE_PROV_MEMORY,
 					Crypt32.X509_PKCS_7_ASN_ENCODING,
 					IntPtr.Zero,
-					0x00000200 | 0x00002000, // CERT_STORE_ENUM_ARCHIVED_FLAG | CERT_STORE_CREATE_NEW_FLAG
+					Crypt32.CERT_STORE_ENUM_ARCHIVED_FLAG | Crypt32.CERT_STORE_CREATE_NEW_FLAG,
 					IntPtr.Zero);
 
-				if (numPointer == IntPtr.Zero)
+				if (storeHandle == IntPtr.Zero)
 				{
 					Debug.WriteLine(new Win32Exception(Marshal.GetLastWin32Error()));
 
 					throw new Win32Exception(Marshal.GetLastWin32Error());
 				}
 
-				AddToStore(numPointer, col);
+				AddToStore(storeHandle, col);
 				if (extraStore != null)
 				{
-					AddToStore(numPointer, extraStore);
+					AddToStore(storeHandle, extraStore);
 				}
 
-				return numPointer;
+				return storeHandle;
 			}
 			finally
 			{
@@ -499,7 +497,7 @@ namespace SolbeTec.Cryptography.Interop
 					if (!Crypt32.CertAddCertificateLinkToStore(
 							storeHandle,
 							certContext,
-							4, // CERT_STORE_ADD_ALWAYS
+							Crypt32.CERT_STORE_ADD_ALWAYS,
 							IntPtr.Zero))
 					{
 						Debug.WriteLine(new Win32Exception(Marshal.GetLastWin32Error()));

@@ -22,31 +22,31 @@ namespace SolbeTec.Cryptography.Interop
 
 			// *ファイルデータストア
 			X509Store store = null;
-			var numPointer = IntPtr.Zero;
+			var pfxData = IntPtr.Zero;
 			try
 			{
 				// *ファイル読み込み
 				var fileBytes = File.ReadAllBytes(UncPath.Unc(filename));
 
 				// 2. バイト配列のサイズ分、メモリを確保する
-				numPointer = Marshal.AllocHGlobal(fileBytes.Length);
+				pfxData = Marshal.AllocHGlobal(fileBytes.Length);
 
 				// 3. バイト配列を、"AllocHGlobal"で確保した領域にコピーする
-				Marshal.Copy(fileBytes, 0, numPointer, fileBytes.Length);
+				Marshal.Copy(fileBytes, 0, pfxData, fileBytes.Length);
 
-				var crypt32Blog = new Crypt32.CRYPT_DATA_BLOB
+				var pfxBlob = new Crypt32.CRYPT_DATA_BLOB
 				{
-					cbData = (uint?)fileBytes.Length ?? 0,
-					pbData = numPointer
+					cbData = (uint)fileBytes.Length,
+					pbData = pfxData
 				};
-				if (Crypt32.PFXIsPFXBlob(ref crypt32Blog))
+				if (Crypt32.PFXIsPFXBlob(ref pfxBlob))
 				{
 					var pfxStore = IntPtr.Zero;
 					try
 					{
 						// *ストアハンドル取得
 						pfxStore = Crypt32.PFXImportCertStore(
-							ref crypt32Blog,
+							ref pfxBlob,
 							password,
 							Crypt32.CRYPT.USER_KEYSET);
 						
@@ -77,7 +77,7 @@ namespace SolbeTec.Cryptography.Interop
 			finally
 			{
 				// *ポインタの解放
-				if (numPointer != IntPtr.Zero) Marshal.FreeHGlobal(numPointer);
+				if (pfxData != IntPtr.Zero) Marshal.FreeHGlobal(pfxData);
 			}
 			return store;
 		}

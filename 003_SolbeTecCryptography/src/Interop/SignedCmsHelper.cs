@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
-using SolbeTec.Cryptography.Interop;
 
 namespace SolbeTec.Cryptography.Interop
 {
@@ -15,7 +14,7 @@ namespace SolbeTec.Cryptography.Interop
 		#region コンストラクタ
 		public SignedCmsHelper()
 		{
-			_mCallbackFile = null;
+			_callbackFile = null;
 		}
 		#endregion
 
@@ -59,19 +58,19 @@ namespace SolbeTec.Cryptography.Interop
 				{
 					// 署名者情報を取得
 					int nSignerInfoCount = 0;
-					var SignerInfoCountPtr = IntPtr.Zero;
+					var signerInfoCountPtr = IntPtr.Zero;
 					try
 					{
 						Crypt32Helper.GetParam(
 							msgHandle, 
 							Crypt32.CMSG.SIGNER_COUNT_PARAM, 
-							out SignerInfoCountPtr);
+							out signerInfoCountPtr);
 
-						nSignerInfoCount = Marshal.ReadInt32(SignerInfoCountPtr);
+						nSignerInfoCount = Marshal.ReadInt32(signerInfoCountPtr);
 					}
 					finally
 					{
-						if (SignerInfoCountPtr != IntPtr.Zero) Marshal.FreeHGlobal(SignerInfoCountPtr);
+						if (signerInfoCountPtr != IntPtr.Zero) Marshal.FreeHGlobal(signerInfoCountPtr);
 					}
 
 					// A signed message without a signer has no signature to check.
@@ -107,7 +106,7 @@ namespace SolbeTec.Cryptography.Interop
 		private void Decode(FileStream encodedFile, FileStream decodedFile, ref IntPtr hMsg)
 		{
 			// メッセージのストリームの設定
-			_mCallbackFile = decodedFile;
+			_callbackFile = decodedFile;
 			var streamInfo = new CMSG_STREAM_INFO
 			{
 				cbContent = (uint)encodedFile.Length,
@@ -228,7 +227,7 @@ namespace SolbeTec.Cryptography.Interop
 				verifyParams.cbSize = Marshal.SizeOf(verifyParams);
 				verifyParams.hCryptProv = IntPtr.Zero;
 				verifyParams.dwSignerIndex = dwIndex;
-				verifyParams.dwSignerType = 2; // CMSG_VERIFY_SIGNER_CERT
+				verifyParams.dwSignerType = Crypt32.CMSG_VERIFY_SIGNER_CERT;
 				verifyParams.pvSigner = certContextPtr;
 
 				var result = Crypt32.CryptMsgControl(
@@ -270,7 +269,7 @@ namespace SolbeTec.Cryptography.Interop
 		#endregion
 
 		#region コールバック用
-		private FileStream _mCallbackFile;
+		private FileStream _callbackFile;
 
 		private bool StreamOutputCallback(IntPtr pvArg, IntPtr pbData, int cbData, bool fFinal)
 		{
@@ -279,19 +278,19 @@ namespace SolbeTec.Cryptography.Interop
 				if (pbData.Equals(IntPtr.Zero) || cbData == 0) 
 					return true;
 
-				if (_mCallbackFile?.SafeFileHandle == null) 
+				if (_callbackFile?.SafeFileHandle == null) 
 					return true;
 
-				if (!Crypt32.WriteFile(_mCallbackFile.SafeFileHandle.DangerousGetHandle(), pbData, cbData, out _, IntPtr.Zero))
+				if (!Crypt32.WriteFile(_callbackFile.SafeFileHandle.DangerousGetHandle(), pbData, cbData, out _, IntPtr.Zero))
 					return false;
 			}
 			finally
 			{
-				if (fFinal && _mCallbackFile != null)
+				if (fFinal && _callbackFile != null)
 				{
-					_mCallbackFile.Flush();
-					_mCallbackFile.Close();
-					_mCallbackFile = null;
+					_callbackFile.Flush();
+					_callbackFile.Close();
+					_callbackFile = null;
 				}
 			}
 			return true;
