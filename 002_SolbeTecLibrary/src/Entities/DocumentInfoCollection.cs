@@ -25,7 +25,7 @@ namespace SolbeTec.Library.Entities
             protected set
             {
                 _progress = value;
-                OnPropertyChanged(new PropertyChangedEventArgs("Progress"));
+                OnPropertyChanged(new PropertyChangedEventArgs(nameof(Progress)));
             }
         }
 
@@ -84,7 +84,7 @@ namespace SolbeTec.Library.Entities
 
         private void item_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if(e.PropertyName.Equals(@"EncryptedState") || e.PropertyName.Equals(@"SignedState"))
+            if(e.PropertyName.Equals(nameof(DocumentInfo.EncryptedState)) || e.PropertyName.Equals(nameof(DocumentInfo.SignedState)))
             {
                 var progress = 0.0;
                 // Each document counts twice, once for decryption and once for signature, e.g. 4

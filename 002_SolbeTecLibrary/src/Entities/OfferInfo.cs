@@ -1,6 +1,6 @@
 namespace SolbeTec.Library.Entities
 {
-    #region TenderOfferInfo
+    #region OfferInfo
 
 
     /// <summary>
@@ -27,8 +27,8 @@ namespace SolbeTec.Library.Entities
     }
 
 
-    #endregion TenderOfferInfo
-    #region TenderOfferInfoCollection
+    #endregion OfferInfo
+    #region OfferInfoCollection
 
 
     public class OfferInfoCollection : System.Collections.ObjectModel.ObservableCollection<OfferInfo>
@@ -36,5 +36,5 @@ namespace SolbeTec.Library.Entities
     }
 
 
-    #endregion TenderOfferInfoCollection
+    #endregion OfferInfoCollection
 }

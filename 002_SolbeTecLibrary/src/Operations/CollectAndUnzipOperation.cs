@@ -28,7 +28,7 @@ namespace SolbeTec.Library.Operations
         protected override void ExecuteInternal(AsyncOperation asyncOp)
         {
             Exception exception = null;
-            var directorySeparatorAndAltDirectorySeparator = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
+            var separators = new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
 
             // Short delay before the first progress post, matching the same pause in the decrypt
             // operation.
@@ -73,7 +73,7 @@ namespace SolbeTec.Library.Operations
 
                     // Reduces the path to the file name without extension, e.g. "\\srv\in\E12
                     // Firma.zip" becomes "E12 Firma"; this name is the offer key and subfolder.
-                    var slashIndex = fn.LastIndexOfAny(directorySeparatorAndAltDirectorySeparator);
+                    var slashIndex = fn.LastIndexOfAny(separators);
                     if (slashIndex >= 0)
                         fn = fn.Substring(slashIndex + 1);
                     var dotIndex = fn.LastIndexOf('.');
@@ -127,7 +127,7 @@ namespace SolbeTec.Library.Operations
                         {
                             // Old-style archives define offers by directories named like "E3 ...";
                             // key and offer name are the entry name trimmed of slashes.
-                            var offerName = archive[i].Name.Trim(directorySeparatorAndAltDirectorySeparator);
+                            var offerName = archive[i].Name.Trim(separators);
                             if (!newOfferFlg &&
                                 IsOffer(archive[i].Name) &&
                                 !_documents.ContainsKey(offerName))
@@ -174,7 +174,7 @@ namespace SolbeTec.Library.Operations
                             using (var input = archive.GetInputStream(archive[i]))
                             using (var output = File.Create(UncPath.Unc(doc.EncryptedFileInfo.FullName)))
                                 StreamUtils.Copy(input, output, buf);
-                            var finded = false;
+                            var found = false;
 
                             _collectAndUnzipOperationInfo.OperationDetail = doc.EncryptedFileInfo.FullName;
 
@@ -187,13 +187,13 @@ namespace SolbeTec.Library.Operations
                                     if (key == baseUnzipFolder)
                                     {
                                         _documents[key].Add(doc);
-                                        finded = true;
+                                        found = true;
                                         break;
                                     }
                                 }
                             }
 
-                            if (!finded)
+                            if (!found)
                             {
                                 // Otherwise the longest offer key whose folder holds the entry
                                 // wins, so a nested "E1 Firma/Nebenangebot" gets its own files.
@@ -202,12 +202,12 @@ namespace SolbeTec.Library.Operations
                                     if (archive[i].Name.StartsWith(key + "/", StringComparison.Ordinal))
                                     {
                                         _documents[key].Add(doc);
-                                        finded = true;
+                                        found = true;
                                         break;
                                     }
                                 }
 
-                                if (!finded)
+                                if (!found)
                                 {
                                     _documents[Tender.BiCode].Add(doc);
                                 }
@@ -264,13 +264,13 @@ namespace SolbeTec.Library.Operations
         /// </summary>
         private static bool IsOffer(string text)
         {
-            var le = false;
+            var result = false;
             var regex = new Regex(@"^E[0-9]+\s{1}.*$");
 
             if (regex.Matches(text.Trim(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)).Count > 0)
-                le = true;
+                result = true;
 
-            return le;
+            return result;
         }
 
         /// <summary>
@@ -279,7 +279,7 @@ namespace SolbeTec.Library.Operations
         /// </summary>
         private static bool IsNewOffer(string text)
         {
-            var le = false;
+            var result = false;
 
             var lastIndex = text.LastIndexOfAny(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
             if (lastIndex >= 0)
@@ -297,9 +297,9 @@ namespace SolbeTec.Library.Operations
             var regex = new Regex(@"E\d+");
 
             if (regex.Matches(text).Count > 0)
-                le = true;
+                result = true;
 
-            return le;
+            return result;
         }
     }
 }

@@ -164,7 +164,7 @@ namespace SolbeTec.Library.Operations
                             using (var input = archive.GetInputStream(archive[i]))
                             using (var output = File.Create(UncPath.Unc(doc.EncryptedFileInfo.FullName)))
                                 StreamUtils.Copy(input, output, buf);
-                            var finded = false;
+                            var found = false;
 
                             operationInfo.OperationDetail = doc.EncryptedFileInfo.FullName;
 
@@ -175,12 +175,12 @@ namespace SolbeTec.Library.Operations
                                 if (archive[i].Name.StartsWith(key))
                                 {
                                     _documents[key].Add(doc);
-                                    finded = true;
+                                    found = true;
                                     break;
                                 }
                             }
 
-                            if (!finded)
+                            if (!found)
                             {
                                 _documents[Tender.BiCode].Add(doc);
                             }

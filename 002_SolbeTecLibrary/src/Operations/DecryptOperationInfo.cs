@@ -1,6 +1,6 @@
 namespace SolbeTec.Library.Operations
 {
-    #region DecryptOperationStatus
+    #region DecryptOperationInfo
 
 
     /// <summary>
@@ -30,5 +30,5 @@ namespace SolbeTec.Library.Operations
     }
 
 
-    #endregion DecryptOperationStatus
+    #endregion DecryptOperationInfo
 }
