@@ -51,7 +51,7 @@ namespace SolbeTec.Client
         #region Fields
 
         private TenderInfo _tender;
-        private States _fileState;
+        private States _state;
         private DecryptOperation _decryptOperation;
         private DecryptAndUnzipOperation _decryptAndUnzipOperation;
         private ZipOperation _zipOperation;
@@ -67,7 +67,7 @@ namespace SolbeTec.Client
 
         internal States State
         {
-            get => _fileState;
+            get => _state;
             private set
             {
                 // An int cast to States but outside the six named values is rejected, so listeners
@@ -77,11 +77,11 @@ namespace SolbeTec.Client
                     throw new InvalidEnumArgumentException("value", (int) value, typeof(States));
                 }
 
-                if (_fileState != value)
+                if (_state != value)
                 {
                     // The field is assigned before the event fires, so handlers that read State
                     // see the new value. Setting the same state again raises nothing.
-                    OnStateChanged(this, new StateChangedEventArgs(_fileState = value));
+                    OnStateChanged(this, new StateChangedEventArgs(_state = value));
                 }
             }
         }

@@ -53,16 +53,16 @@ namespace SolbeTec.Client
 
             // load the transformed document
             var document = new XmlDocument();
-            using (Stream stream = File.OpenRead((transformedFilename)))
+            using (Stream stream = File.OpenRead(transformedFilename))
             {
                 document.Load(stream);
             }
 
             // insert the real contents of the stylesheet
-            var node = document.SelectNodes("html/head/style");
-            if (node != null)
+            var nodes = document.SelectNodes("html/head/style");
+            if (nodes != null)
             {
-                foreach (XmlNode xmlNode in node)
+                foreach (XmlNode xmlNode in nodes)
                 {
                     if (xmlNode.InnerXml.Contains("bi.css") == true)
                     {

@@ -9,9 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SolbeTec.Cryptography.Utilities;
 using SolbeTec.Library.Entities;
-using ClientHelpers = SolbeTec.Client.Helper;
-using CryptographyHelpers = SolbeTec.Cryptography.Utilities;
-using Microsoft.Win32;
 using SolbeTec.Client.Helper;
 using SolbeTec.Client.Interop;
 
@@ -46,7 +43,7 @@ namespace SolbeTec.Client.Controls
 				// The browser's ActiveX instance exists once its handle is created; putting the
 				// browser into its host during InitializeComponent usually creates it already.
 				void ConnectBrowserEvents() => this._browserEvents = new System.Windows.Forms.AxHost.ConnectionPointCookie(
-					this.wbFormBrowser.ActiveXInstance, new DWebBrowserEvents2Sink(sdvie_BeforeNavigate2), typeof(DWebBrowserEvents2));
+					this.wbFormBrowser.ActiveXInstance, new DWebBrowserEvents2Sink(wbFormBrowser_BeforeNavigate2), typeof(DWebBrowserEvents2));
 				if (this.wbFormBrowser.ActiveXInstance != null)
 				{
 					ConnectBrowserEvents();
@@ -88,8 +85,8 @@ namespace SolbeTec.Client.Controls
 						{
 							fiOverview = new FormInfo(FormType.Overview)
 							{
-								Title = ClientHelpers.CodeBehindLanguageManager.Instance["Form_Overview_Title"],
-								Description = ClientHelpers.CodeBehindLanguageManager.Instance["Form_Overview_Description"],
+								Title = CodeBehindLanguageManager.Instance["Form_Overview_Title"],
+								Description = CodeBehindLanguageManager.Instance["Form_Overview_Description"],
 								LocalUri = diOverview.EncryptedFileInfo.FullName
 							};
 							// The page is registered even if the file is absent on disk; only the
@@ -102,7 +99,7 @@ namespace SolbeTec.Client.Controls
 								{
 									// The overview page is read as ISO-8859-1, and the title is
 									// only filled in when the tender has none yet.
-									MainManager.Instance.Tender.Title = ClientHelpers.OverviewPageParser.TryParseTenderTitle(File.ReadAllText(diOverview.EncryptedFileInfo.FullName.Unc(), Encoding.GetEncoding("iso-8859-1")));
+									MainManager.Instance.Tender.Title = OverviewPageParser.TryParseTenderTitle(File.ReadAllText(diOverview.EncryptedFileInfo.FullName.Unc(), Encoding.GetEncoding("iso-8859-1")));
 								}
 							}
 						}
@@ -187,7 +184,7 @@ namespace SolbeTec.Client.Controls
 		/// own encoding and parsed as a query string. A null body becomes empty, so no keys are
 		/// found and nothing happens.
 		/// </summary>
-		private void sdvie_BeforeNavigate2(object sender, ref object url, ref object flags, ref object targetFrameName, ref object postData, ref object headers, ref bool cancel)
+		private void wbFormBrowser_BeforeNavigate2(object sender, ref object url, ref object flags, ref object targetFrameName, ref object postData, ref object headers, ref bool cancel)
 		{
 			if (this.wbFormBrowser.Document != null)
 			{

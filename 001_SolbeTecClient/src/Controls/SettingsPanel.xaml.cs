@@ -59,7 +59,7 @@ namespace SolbeTec.Client.Controls
 				this._initializing = true;
 				try
 				{
-					MainManager.Instance.StateChanged += new EventHandler<StateChangedEventArgs>(MainManager_StateChanged); ;
+					MainManager.Instance.StateChanged += new EventHandler<StateChangedEventArgs>(MainManager_StateChanged);
 					UpdateView(MainManager.Instance.State);
 					UpdateValues();
 				}
@@ -171,8 +171,8 @@ namespace SolbeTec.Client.Controls
 
 				// The WinForms dialog is given this WPF window's handle as owner so it stays modal
 				// to it.
-				IntPtr? handle = (PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource).Handle;
-				if (System.Windows.Forms.DialogResult.OK == fbd.ShowDialog(new DialogOwner(handle.Value)))
+				IntPtr handle = (PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource).Handle;
+				if (System.Windows.Forms.DialogResult.OK == fbd.ShowDialog(new DialogOwner(handle)))
 				{
 					this._defaultFolder = fbd.SelectedPath;
 					this.tbDefaultFolder.Text = this._defaultFolder.Get();
@@ -202,28 +202,28 @@ namespace SolbeTec.Client.Controls
 
 		private void btOk_Click(object sender, RoutedEventArgs e)
 		{
-					// The chosen folder is only written to the settings here; browsing alone
-					// changes just the pending field.
-					Client.Properties.Settings.Default.DefaultFolder = this._defaultFolder;
+			// The chosen folder is only written to the settings here; browsing alone
+			// changes just the pending field.
+			Client.Properties.Settings.Default.DefaultFolder = this._defaultFolder;
 
-					if (this.rbNone.IsChecked == true)
-					{
-						Client.Properties.Settings.Default.SwitchView = (int)FormType.Unknown;
-					}
-					else if (this.rbOverview.IsChecked == true)
-					{
-						Client.Properties.Settings.Default.SwitchView = (int)FormType.Overview;
-					}
-					else if (this.rbReport.IsChecked == true)
-					{
-						Client.Properties.Settings.Default.SwitchView = (int)FormType.Report;
-					}
+			if (this.rbNone.IsChecked == true)
+			{
+				Client.Properties.Settings.Default.SwitchView = (int)FormType.Unknown;
+			}
+			else if (this.rbOverview.IsChecked == true)
+			{
+				Client.Properties.Settings.Default.SwitchView = (int)FormType.Overview;
+			}
+			else if (this.rbReport.IsChecked == true)
+			{
+				Client.Properties.Settings.Default.SwitchView = (int)FormType.Report;
+			}
 
-					Client.Properties.Settings.Default.Save();
-					// Reloads from the saved settings so the view matches what was stored.
-					UpdateValues();
+			Client.Properties.Settings.Default.Save();
+			// Reloads from the saved settings so the view matches what was stored.
+			UpdateValues();
 
-					this.IsChanged = false;
+			this.IsChanged = false;
 		}
 
 		private void btCancel_Click(object sender, RoutedEventArgs e)

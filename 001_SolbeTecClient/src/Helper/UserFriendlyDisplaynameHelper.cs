@@ -16,23 +16,22 @@ namespace SolbeTec.Client.Helper
             {
                 // The first segment, such as a drive part like "C:", is kept as typed.
                 var pathParts = path.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar });
-                var sb1 = new StringBuilder();
-                var sb2 = new StringBuilder();
-                sb1.Append(pathParts[0]);
-                sb2.Append(pathParts[0]);
+                var realPath = new StringBuilder();
+                var displayPath = new StringBuilder();
+                realPath.Append(pathParts[0]);
+                displayPath.Append(pathParts[0]);
                 for (var index = 1; index < pathParts.Length; index++)
                 {
-                    sb1.Append(Path.DirectorySeparatorChar);
-                    sb2.Append(Path.DirectorySeparatorChar);
-                    sb1.Append(pathParts[index]);
-                    // sb1 accumulates the real path so each segment's display name is resolved
-                    // from its full prefix.
-                    using (var item = new CGPidl(sb1.ToString()))
+                    realPath.Append(Path.DirectorySeparatorChar);
+                    displayPath.Append(Path.DirectorySeparatorChar);
+                    realPath.Append(pathParts[index]);
+                    // Each segment's display name is resolved from the real path up to it.
+                    using (var item = new CGPidl(realPath.ToString()))
                     {
-                        sb2.Append(item.DisplayName);
+                        displayPath.Append(item.DisplayName);
                     }
                 }
-                return sb2.ToString();
+                return displayPath.ToString();
             }
             catch
             {
