@@ -68,10 +68,10 @@ namespace SolbeTec.Client.Helper
             {
                 // An unknown key is registered here with no default value and then returned.
                 if (_dictionary.ContainsKey(name))
-                    return (_dictionary[name].Value).ToString();
+                    return _dictionary[name].Value.ToString();
                 var data = new LocalizationData(name);
                 _dictionary.Add(name, data);
-                return (_dictionary[name].Value).ToString();
+                return _dictionary[name].Value.ToString();
             }
         }
     }

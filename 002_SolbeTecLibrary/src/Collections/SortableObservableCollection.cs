@@ -16,9 +16,9 @@ namespace SolbeTec.Library.Collections
         {
             // Sorting uses the items' default comparer; if the inner list is not a List, nothing
             // happens.
-            if (Items is System.Collections.Generic.List<T>)
+            if (Items is System.Collections.Generic.List<T> list)
             {
-                (Items as System.Collections.Generic.List<T>).Sort();
+                list.Sort();
                 var eventArg = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset);
                 OnCollectionChanged(eventArg);
             }

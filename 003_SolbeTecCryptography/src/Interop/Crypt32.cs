@@ -80,7 +80,7 @@ namespace SolbeTec.Cryptography.Interop
 			CERT_PARAM = 12,
 			RECIPIENT_COUNT_PARAM = 17,
 			RECIPIENT_INFO_PARAM = 19,
-			CMSG_CMS_RECIPIENT_COUNT_PARAM = 33
+			CMS_RECIPIENT_COUNT_PARAM = 33
 		}
 
 		public enum CRYPT : uint

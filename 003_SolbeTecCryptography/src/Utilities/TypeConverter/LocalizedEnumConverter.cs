@@ -101,8 +101,8 @@ namespace SolbeTec.Cryptography.Utilities.TypeConverter
             {
                 string result = base.ConvertTo(context, culture, value, typeof(string)).ToString();
                 // Example: EncryptionStatus.Decrypted gives the key "EncryptionStatus_Decrypted".
-                string containerName = $"{(value.GetType()).Name}_{result}";
-                string localizedString = EnumStrings.ResourceManager.GetString(containerName, culture);
+                string resourceKey = $"{value.GetType().Name}_{result}";
+                string localizedString = EnumStrings.ResourceManager.GetString(resourceKey, culture);
 
                 // A missing or empty resource falls back to the plain value name.
                 return string.IsNullOrEmpty(localizedString) ? result : localizedString;
@@ -130,8 +130,8 @@ namespace SolbeTec.Cryptography.Utilities.TypeConverter
                     {
                         // The fields are static, so the argument passed to GetValue is ignored.
                         // Matching is against the text in the requested culture only.
-                        var containerName = $"{_type.Name}_{field.GetValue(field)}";
-                        if (sourceValue.Equals(EnumStrings.ResourceManager.GetString(containerName, culture)))
+                        var resourceKey = $"{_type.Name}_{field.GetValue(field)}";
+                        if (sourceValue.Equals(EnumStrings.ResourceManager.GetString(resourceKey, culture)))
                         {
                             return field.GetValue(field);
                         }
